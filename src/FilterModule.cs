@@ -39,13 +39,14 @@ namespace PA
 
             string httpMethod = context.Request.RequestType;
             string clientParams = "";
+            string urlParams = HttpUtility.UrlDecode(context.Request.QueryString.ToString());
             if (httpMethod == "GET")
             {
-                clientParams = context.Request.QueryString.ToString();
+                clientParams = urlParams;
             }
             else
             {
-                clientParams = context.Request.Form.ToString();
+                clientParams = HttpUtility.UrlDecode(context.Request.Form.ToString());
             }
             string openPath = context.Request.Url.AbsolutePath;
             #region 已经登录的不用过滤
@@ -64,7 +65,7 @@ namespace PA
                 if (IsExcludeFilterUrl(openPath))
                 {
                 }
-                else if (IsDangerUrl(clientParams) && httpMethod == "GET")
+                else if (IsDangerUrl(urlParams) && (httpMethod == "GET" || httpMethod == "POST"))
                 {
                     context.Response.AppendHeader("Content-type", "text/html;charset=UTF-8");
                     context.Response.Write("对不起，您的Url请求中带了非法字符！" + context.Server.HtmlEncode(forbidKeyWord));
@@ -92,7 +93,7 @@ namespace PA
             string[] forbids = forbidPostKeywords.Split(',');
             foreach (string forbid in forbids)
             {
-                if (!string.IsNullOrEmpty(forbid) && content.Contains(forbid))
+                if (!string.IsNullOrEmpty(forbid) && content.Contains(forbid.ToLower()))
                 {
                     forbidKeyWord = forbid;
                     return true;
@@ -130,7 +131,7 @@ namespace PA
             for (int i = 0; i < NoConfig.Length; i++)
             {
 
-                if (!string.IsNullOrEmpty(NoConfig[i]) && paramsText.IndexOf(NoConfig[i]) >= 0)
+                if (!string.IsNullOrEmpty(NoConfig[i]) && paramsText.IndexOf(NoConfig[i].ToLower()) >= 0)
                 {
                     forbidKeyWord = NoConfig[i];
                     return true;
@@ -230,8 +231,8 @@ namespace PA
             }
             loginedIgnore = arr[0].Replace("LoginedIgnore=", "");
             excludeUrl = arr[1].Replace("ExcludeUrl=", "");
-            forbidUrlKeywords = arr[2].Replace("ForbidUrlKeywords=", "");
             forbidPostKeywords = arr[3].Replace("ForbidPostKeywords=", "");
+            forbidUrlKeywords = arr[2].Replace("ForbidUrlKeywords=", ""); //最后赋值：其它请求以它判断配置已读取
         }
 
         /// <summary>

@@ -29,6 +29,7 @@ public class ShippedSettings(Site site) : IClassFixture<Site>
     {
         await site.Answers("对不起，您提交的内容中带了非法字符！drop", "/save.aspx", "title=hi&body=DROP%20table");
         await site.Passes("/save.aspx", "title=hi&body=hello");
+        await site.Answers("对不起，您的Url请求中带了非法字符！select", "/save.aspx?q=select", "title=hi");
     }
 
     [Fact]
