@@ -126,14 +126,13 @@ namespace PA
             if (string.IsNullOrEmpty(forbidUrlKeywords) || string.IsNullOrEmpty(paramsText)) return false;
             paramsText = paramsText.ToLower();
 
-            string keywordstr = forbidUrlKeywords;
-            string[] NoConfig = keywordstr.Split(',');
-            for (int i = 0; i < NoConfig.Length; i++)
+            string[] keywords = forbidUrlKeywords.Split(',');
+            for (int i = 0; i < keywords.Length; i++)
             {
 
-                if (!string.IsNullOrEmpty(NoConfig[i]) && paramsText.IndexOf(NoConfig[i].ToLower()) >= 0)
+                if (!string.IsNullOrEmpty(keywords[i]) && paramsText.IndexOf(keywords[i].ToLower()) >= 0)
                 {
-                    forbidKeyWord = NoConfig[i];
+                    forbidKeyWord = keywords[i];
                     return true;
                 }
             }
