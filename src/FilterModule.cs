@@ -145,13 +145,13 @@ namespace PA
 
         private void CheckCommonParam()
         {
-            string something = context.Request["id"];
-            if (!string.IsNullOrEmpty(something))
+            string id = context.Request["id"];
+            if (!string.IsNullOrEmpty(id))
             {
-                if (!IsNum(something.Replace(",", "")))
+                if (!IsNum(id.Replace(",", "")))
                 {
                     context.Response.AppendHeader("Content-type", "text/html;charset=UTF-8");
-                    context.Response.Write("对不起，无效的参数值id！" + context.Server.HtmlEncode(something));
+                    context.Response.Write("对不起，无效的参数值id！" + context.Server.HtmlEncode(id));
                     context.Response.End();
                 }
             }
