@@ -187,11 +187,11 @@ namespace PA
             {
                 return false;
             }
-            string keywordstr = "0123456789";
+            string allowedChars = "0123456789";
             string text = str.ToLower();
             for (int i = 0; i < text.Length; i++)
             {
-                if (keywordstr.IndexOf(text[i]) == -1) { return false; }
+                if (allowedChars.IndexOf(text[i]) == -1) { return false; }
             }
             return true;
         }
@@ -203,11 +203,11 @@ namespace PA
             {
                 return false;
             }
-            string keywordstr = "abcdefghijklmnopqrstuvwxyz0123456789_";
+            string allowedChars = "abcdefghijklmnopqrstuvwxyz0123456789_";
             string text = str.ToLower();
             for (int i = 0; i < text.Length; i++)
             {
-                if (keywordstr.IndexOf(text[i]) == -1) { return false; }
+                if (allowedChars.IndexOf(text[i]) == -1) { return false; }
             }
             return true;
         }
