@@ -40,11 +40,7 @@ namespace PA
             string httpMethod = context.Request.RequestType;
             string clientParams = "";
             string urlParams = HttpUtility.UrlDecode(context.Request.QueryString.ToString());
-            if (httpMethod == "GET")
-            {
-                clientParams = urlParams;
-            }
-            else
+            if (httpMethod != "GET")
             {
                 clientParams = HttpUtility.UrlDecode(context.Request.Form.ToString());
             }
